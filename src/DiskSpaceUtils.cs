@@ -1,0 +1,26 @@
+using System;
+
+public class DiskSpaceUtils
+{
+    /// <summary>
+    /// A drive that is not ready, or any exception, yields long.MaxValue instead of a small value.
+    /// </summary>
+    public static long GetFreeSpace(string driveName)
+    {
+        try
+        {
+            System.IO.DriveInfo d = new System.IO.DriveInfo(driveName);
+            if (d.IsReady == true)
+            {
+                return d.TotalFreeSpace;
+            }
+
+            return long.MaxValue;
+        }
+        catch (Exception e)
+        {
+        }
+
+        return long.MaxValue;
+    }
+}
