@@ -242,10 +242,12 @@ public class GameSettingConfig
 
         public static bool CheckFileExist(string filePath)
         {
-            // Any existing \\?\ prefix is stripped and then added back once. On Windows this
-            // prefix lifts the usual path length limit for long cache paths.
+            // Any existing \\?\ prefix is stripped and, on Windows only, added back once. There
+            // this prefix lifts the usual path length limit for long cache paths; where the
+            // separator is '/' it would make the path relative.
             string filePathTemp = filePath.Replace(@"\\?\", "");
-            filePathTemp = @"\\?\" + filePathTemp;
+            if (Path.DirectorySeparatorChar == '\\')
+                filePathTemp = @"\\?\" + filePathTemp;
             return new FileInfo(filePathTemp).Exists;
         }
     }

@@ -59,7 +59,7 @@ namespace DRADEDEX
             m_LoggingLevelSwitch.MinimumLevel = LogEventLevel.Warning;
             Serilog.Log.Logger = new LoggerConfiguration()
                 .MinimumLevel.ControlledBy(m_LoggingLevelSwitch)
-                .WriteTo.File(@"logs\log.txt",
+                .WriteTo.File(Path.Combine("logs", "log.txt"),
                 rollingInterval: RollingInterval.Day, // 每天滚动
                 fileSizeLimitBytes: 1024 * 1024 * 1024, // 1GB
                 retainedFileCountLimit: 31, // 保留最近31天
@@ -644,6 +644,8 @@ namespace DRADEDEX
 
         public float EstimatedTime()
         {
+            // A repair scan downloads nothing, and the states may not be set up yet.
+            if (needFix && !downloading) return 0f;
             float leftSize = 0f; 
             foreach (var state in m_States)
             {
@@ -913,17 +915,20 @@ namespace DRADEDEX
 
                 public static void MoveFileOverwrite(string source, string dest)
                 {
-                    // The "\\?\" prefix is removed for directory creation and added to both paths
-                    // for the delete and move. This allows destinations longer than the classic
-                    // path limit. Any existing destination is deleted first because MoveTo does
-                    // not overwrite.
+                    // The "\\?\" prefix is removed for directory creation and, on Windows only,
+                    // added to both paths for the delete and move. This allows destinations longer
+                    // than the classic path limit. Any existing destination is deleted first
+                    // because MoveTo does not overwrite.
                     DirectoryInfo directoryInfo = new DirectoryInfo(Path.GetDirectoryName(dest).Replace("\\\\?\\", ""));
                     if (!directoryInfo.Exists)
                     {
                         directoryInfo.Create();
                     }
-                    dest = "\\\\?\\" + dest;
-                    source = "\\\\?\\" + source;
+                    if (Path.DirectorySeparatorChar == '\\')
+                    {
+                        dest = "\\\\?\\" + dest;
+                        source = "\\\\?\\" + source;
+                    }
 
                     System.IO.FileInfo destInfo = new System.IO.FileInfo(dest);
                     if (destInfo.Exists)
@@ -1031,8 +1036,8 @@ namespace DRADEDEX
                         string dDir = DestDir;
                         // Paths longer than 240 characters, either the archive itself or any entry
                         // joined to the target folder, are unpacked in a "gftemp" folder at the
-                        // drive root first. The files are then moved into place with "\\?\" paths,
-                        // which get around the classic Windows path limit.
+                        // drive root first. The files are then moved into place with "\\?\" paths on
+                        // Windows, which get around the classic Windows path limit.
                         if (m_DownloadFileInfo.FullFilePath.Length > 240)
                         {
                             tempFile = true;
@@ -1061,8 +1066,9 @@ namespace DRADEDEX
                                 Directory.CreateDirectory(dDir);
                             }
                             zipFilePath = Path.Combine(dDir, fileName);
-                            System.IO.FileInfo originInfo = new System.IO.FileInfo("\\\\?\\" + filePath);
-                            originInfo.CopyTo("\\\\?\\" + zipFilePath, true);
+                            string longPathPrefix = Path.DirectorySeparatorChar == '\\' ? "\\\\?\\" : "";
+                            System.IO.FileInfo originInfo = new System.IO.FileInfo(longPathPrefix + filePath);
+                            originInfo.CopyTo(longPathPrefix + zipFilePath, true);
                         }
 
                         // UnZipFiles gathers every entry name separated by "\n". The repair pass
@@ -2980,6 +2986,7 @@ namespace DRADEDEX
                                     if (checkMd5!=fileMd5)
                                     {
                                         this.m_ErrorFiles.Add(VARIABLE.Name);
+                                        m_HasErrorFile = true;
                                         isValid = false;
                                     }
                                 }
@@ -3956,7 +3963,10 @@ namespace DRADEDEX
                 // The remote client version and size are stored only after unpacking succeeds. An
                 // interrupted update therefore runs again next time.
                 GameSettingConfig.SetString(ClientConfig.PREF_KEY_CLIENT_VERSION, m_RemoteClientVersion);
-                GameSettingConfig.SetULong(ClientConfig.PREF_KEY_CLIENT_SIZE, (ulong)m_GameClientUpdater.GetTotal());
+                // The size is kept in m_ClientSize too, which the sizes fall back to once the
+                // updater below is released.
+                m_ClientSize = m_GameClientUpdater.GetTotal();
+                GameSettingConfig.SetULong(ClientConfig.PREF_KEY_CLIENT_SIZE, (ulong)m_ClientSize);
                 m_State = UpdateState.Finish;
                 m_GameClientUpdater.Release();
                 m_GameClientUpdater = null;

@@ -30,6 +30,42 @@ namespace Framework.FileSystem
     }
 
     /// <summary>
+    /// 文件系统接口。
+    /// </summary>
+    public interface IFileSystem
+    {
+        /// <summary>
+        /// 检查是否存在指定文件。
+        /// </summary>
+        bool HasFile(string name);
+
+        /// <summary>
+        /// 读取指定文件到缓冲区，返回实际读取的字节数（文件长度与缓冲区长度的较小者）。
+        /// </summary>
+        int ReadFile(string name, byte[] buffer);
+
+        /// <summary>
+        /// 读取指定文件，文件不存在时返回 null。
+        /// </summary>
+        byte[] ReadFile(string name);
+
+        /// <summary>
+        /// 写入指定文件，已存在则替换。
+        /// </summary>
+        bool WriteFile(string name, byte[] buffer);
+
+        /// <summary>
+        /// 删除指定文件，文件不存在时返回 false。
+        /// </summary>
+        bool DeleteFile(string name);
+
+        /// <summary>
+        /// 获取所有文件信息。
+        /// </summary>
+        FileInfo[] GetAllFileInfos();
+    }
+
+    /// <summary>
     /// 文件系统辅助器接口。
     /// </summary>
     public interface IFileSystemHelper
