@@ -2516,6 +2516,7 @@ namespace DRADEDEX
 
             public void Clear()
             {
+                ErrorType = 0;
                 m_GameResourceUpdater?.Stop();
             }
         }
@@ -4005,6 +4006,8 @@ namespace DRADEDEX
 
             public void Clear()
             {
+                // A second Init starts from scratch, without the last run's error.
+                ErrorType = 0;
             }
         }
 
