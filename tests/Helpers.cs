@@ -177,6 +177,13 @@ namespace DRADEDEX.Tests
             return RunUntil(status => status == 1111 || status >= 99901, seconds);
         }
 
+        public int InitAndRun(int seconds = 30)
+        {
+            Init();
+            Process.InitDownload();
+            return RunToEnd(seconds);
+        }
+
         public static byte[] Bytes(int length)
         {
             byte[] bytes = new byte[length];

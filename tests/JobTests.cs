@@ -64,9 +64,7 @@ namespace DRADEDEX.Tests
                 byte[] bundle = Bytes(2000);
                 p.AddResource("ui.bundle", bundle);
                 p.AddResource("scene.bundle", Bytes(1000));
-                p.Init();
-                p.Process.InitDownload();
-                Assert.Equal(1111, p.RunToEnd());
+                Assert.Equal(1111, p.InitAndRun());
                 string path = Path.Combine(p.AssetCache, "ui.bundle");
                 File.WriteAllText(path, "damaged");
 
@@ -182,9 +180,7 @@ namespace DRADEDEX.Tests
             using (Pipeline p = new Pipeline())
             {
                 p.Server.Dispose();
-                p.Init();
-                p.Process.InitDownload();
-                Assert.Equal(99902, p.RunToEnd());
+                Assert.Equal(99902, p.InitAndRun());
             }
         }
 
@@ -194,9 +190,7 @@ namespace DRADEDEX.Tests
             using (Pipeline p = new Pipeline())
             {
                 p.ServeFile("client/1.0.0/DRADEDEX_Exilium_Origin.zip", Encoding.UTF8.GetBytes("not a zip"));
-                p.Init();
-                p.Process.InitDownload();
-                Assert.Equal(99903, p.RunToEnd());
+                Assert.Equal(99903, p.InitAndRun());
             }
         }
 
@@ -207,9 +201,7 @@ namespace DRADEDEX.Tests
             {
                 p.AddResource("huge.bundle", Bytes(10), 1L << 60);
                 File.Delete(Path.Combine(p.Server.Root, ResPath + "huge.bundle"));
-                p.Init();
-                p.Process.InitDownload();
-                Assert.Equal(99901, p.RunToEnd(20));
+                Assert.Equal(99901, p.InitAndRun(20));
             }
         }
 
@@ -219,9 +211,7 @@ namespace DRADEDEX.Tests
             using (Pipeline p = new Pipeline())
             {
                 p.AddResource("ui.bundle", Bytes(100));
-                p.Init();
-                p.Process.InitDownload();
-                Assert.Equal(1111, p.RunToEnd());
+                Assert.Equal(1111, p.InitAndRun());
                 p.Server.Dispose();
                 p.Process.Pause();
                 p.Process.Resume();

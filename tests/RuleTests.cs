@@ -93,9 +93,7 @@ namespace DRADEDEX.Tests
             using (Pipeline p = new Pipeline())
             {
                 p.AddResource("ui.bundle", Bytes(500));
-                p.Init();
-                p.Process.InitDownload();
-                Assert.Equal(1111, p.RunToEnd());
+                Assert.Equal(1111, p.InitAndRun());
                 string index = Path.Combine(p.AssetCache, Convert.ToBase64String(System.Security.Cryptography.MD5.HashData(Encoding.UTF8.GetBytes("AssetBundleVersion"))) + ".d");
                 File.WriteAllText(index, "damaged index");
                 Assert.ThrowsAny<Exception>(() => NewManager().LoadFileSystem(index, FileSystemAccess.ReadWrite));

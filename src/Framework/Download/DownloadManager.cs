@@ -277,6 +277,7 @@ namespace Framework.Download
                             await LimitSpeed(count, cancellationToken);
                         }
                     }
+                    cancellationToken.ThrowIfCancellationRequested();
                     File.Move(tempPath, task.DownloadPath, true);
                     AddEvent(task, DownloadEventType.Success);
                 }
