@@ -185,6 +185,22 @@ namespace DRADEDEX.Tests
         }
 
         [Fact]
+        public void ResumeAfterAnErrorRestartsTheStates()
+        {
+            using (Pipeline p = new Pipeline(withClient: false))
+            {
+                p.AddResource("ui.bundle", Bytes(100));
+                Assert.Equal(99902, p.InitAndRun());
+                p.ServeFile("client/1.0.0/DRADEDEX_Exilium_Origin.zip", Zip("Game.txt"));
+                p.Process.Pause();
+                p.Process.Resume();
+                Assert.Equal(1111, p.RunToEnd());
+                Assert.True(File.Exists(Path.Combine(p.Client, "Game.txt")));
+                Assert.True(File.Exists(Path.Combine(p.AssetCache, "ui.bundle")));
+            }
+        }
+
+        [Fact]
         public void ClientArchiveThatIsNoZipGivesUnpackError()
         {
             using (Pipeline p = new Pipeline())
