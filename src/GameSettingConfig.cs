@@ -242,12 +242,13 @@ public class GameSettingConfig
 
         public static bool CheckFileExist(string filePath)
         {
-            // Any existing \\?\ prefix is stripped and, on Windows only, added back once. There
-            // this prefix lifts the usual path length limit for long cache paths; where the
-            // separator is '/' it would make the path relative.
+            // Any existing \\?\ prefix is stripped and, on Windows only, added back once to the
+            // full path, since a prefixed path is not normalised. There this prefix lifts the
+            // usual path length limit for long cache paths; where the separator is '/' it would
+            // make the path relative.
             string filePathTemp = filePath.Replace(@"\\?\", "");
             if (Path.DirectorySeparatorChar == '\\')
-                filePathTemp = @"\\?\" + filePathTemp;
+                filePathTemp = @"\\?\" + Path.GetFullPath(filePathTemp);
             return new FileInfo(filePathTemp).Exists;
         }
     }

@@ -10,7 +10,8 @@ public class NetworkUtils
 	public static bool CheckNeteworkConnect()
 	{
 		// Blocks the calling thread until the async check completes, which can mean waiting on
-		// both pings.
+		// both pings. The awaits below do not resume on the caller's context, so a blocked
+		// single-threaded context cannot deadlock the call.
 		return CheckNetworkIsConnectAsync().Result;
 	}
 
@@ -29,8 +30,8 @@ public class NetworkUtils
 		{
 			//检测国内的百度
 			string cnNode = "www.baidu.com";
-			Ping cnPinger = new Ping();
-			PingReply pingReplyCn = await cnPinger.SendPingAsync(cnNode);
+			using Ping cnPinger = new Ping();
+			PingReply pingReplyCn = await cnPinger.SendPingAsync(cnNode).ConfigureAwait(false);
 			if (pingReplyCn != null && pingReplyCn.Status == IPStatus.Success)
 			{
 				return true;
@@ -55,8 +56,8 @@ public class NetworkUtils
 		{
 			//检测国外的谷歌
 			string foreignNode = "www.google.com";
-			Ping foreignPinger = new Ping();
-			PingReply pingReplyForeign = await foreignPinger.SendPingAsync(foreignNode);
+			using Ping foreignPinger = new Ping();
+			PingReply pingReplyForeign = await foreignPinger.SendPingAsync(foreignNode).ConfigureAwait(false);
 			if (pingReplyForeign != null && pingReplyForeign.Status == IPStatus.Success)
 			{
 				return true;
@@ -109,7 +110,7 @@ public class NetworkUtils
 		try
 		{
 			string cnNode = "www.baidu.com";
-			Ping cnPinger = new Ping();
+			using Ping cnPinger = new Ping();
 			PingReply replyCn = cnPinger.Send(cnNode, 10000);
 			if (replyCn.Status == IPStatus.Success)
 			{
@@ -134,7 +135,7 @@ public class NetworkUtils
 		{
 			//检测淘宝 
 			string cnNode = "www.taobao.com";
-			Ping cnPinger = new Ping();
+			using Ping cnPinger = new Ping();
 			PingReply replyCn = cnPinger.Send(cnNode, 10000);
 			if (replyCn.Status == IPStatus.Success)
 			{
@@ -159,7 +160,7 @@ public class NetworkUtils
 		{
 			//检测QQ 
 			string cnNode = "www.qq.com";
-			Ping cnPinger = new Ping();
+			using Ping cnPinger = new Ping();
 			PingReply replyCn = cnPinger.Send(cnNode, 10000);
 			if (replyCn.Status == IPStatus.Success)
 			{
@@ -184,7 +185,7 @@ public class NetworkUtils
 		{
 			//检测谷歌 
 			string foreignNode = "www.google.com";
-			Ping foreignPinger = new Ping();
+			using Ping foreignPinger = new Ping();
 			PingReply replyForeign = foreignPinger.Send(foreignNode, 10000);
 
 			if (replyForeign.Status == IPStatus.Success)
@@ -254,7 +255,7 @@ public class NetworkUtils
 	public static long GetTimeStamp()
 	{
 		// 秒
-		DateTime now = DateTime.Now;
+		DateTime now = DateTime.UtcNow;
 		DateTime zeroTime = new DateTime(1970, 1, 1);
 		// The cast truncates toward zero, so 12.9 elapsed seconds becomes 12.
 		long result = (long) (now - zeroTime).TotalSeconds;
@@ -264,7 +265,7 @@ public class NetworkUtils
 	public static long GetTimeStampMS()
 	{
 		// 毫秒
-		DateTime now = DateTime.Now;
+		DateTime now = DateTime.UtcNow;
 		DateTime zeroTime = new DateTime(1970, 1, 1);
 		long result = (long) (now - zeroTime).TotalMilliseconds;
 		return result;

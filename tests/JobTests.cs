@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using Xunit;
@@ -201,12 +203,25 @@ namespace DRADEDEX.Tests
         }
 
         [Fact]
-        public void ClientArchiveThatIsNoZipGivesUnpackError()
+        public void ClientArchiveThatIsNoZipOrPackThatCannotBeUnpackedGivesUnpackError()
         {
             using (Pipeline p = new Pipeline())
             {
                 p.ServeFile("client/1.0.0/DRADEDEX_Exilium_Origin.zip", Encoding.UTF8.GetBytes("not a zip"));
                 Assert.Equal(99903, p.InitAndRun());
+            }
+            using (Pipeline p = new Pipeline())
+            {
+                // A folder stands where the pack's file goes; once it is gone, Resume unpacks.
+                p.AddResource("pack.gf", Zip("voice/a.acb"));
+                string entry = Path.Combine(p.AssetCache, "voice", "a.acb");
+                Directory.CreateDirectory(entry);
+                Assert.Equal(99903, p.InitAndRun());
+                Directory.Delete(entry);
+                p.Process.Pause();
+                p.Process.Resume();
+                Assert.Equal(1111, p.RunToEnd());
+                Assert.True(File.Exists(entry));
             }
         }
 
@@ -222,7 +237,7 @@ namespace DRADEDEX.Tests
         }
 
         [Fact]
-        public void ServerGoneAfterUpdateGivesNetworkError()
+        public void ServerGoneOrSilentAfterUpdateGivesNetworkError()
         {
             using (Pipeline p = new Pipeline())
             {
@@ -232,6 +247,20 @@ namespace DRADEDEX.Tests
                 p.Process.Pause();
                 p.Process.Resume();
                 Assert.Equal(99904, p.RunUntil(status => status == 99904, 20));
+
+                // A server that takes connections and never answers: every check times out.
+                TcpListener silent = new TcpListener(IPAddress.Loopback, new Uri(p.Server.Url).Port);
+                silent.Start();
+                try
+                {
+                    p.Process.Pause();
+                    p.Process.Resume();
+                    Assert.Equal(99904, p.RunUntil(status => status == 99904, 40));
+                }
+                finally
+                {
+                    silent.Stop();
+                }
             }
         }
 

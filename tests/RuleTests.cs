@@ -37,6 +37,24 @@ namespace DRADEDEX.Tests
         }
 
         [Fact]
+        public void TimeStampsAreUnixTimeAlsoOutsideUtc()
+        {
+            string zone = Environment.GetEnvironmentVariable("TZ");
+            Environment.SetEnvironmentVariable("TZ", "Asia/Shanghai");
+            TimeZoneInfo.ClearCachedData();
+            try
+            {
+                Assert.InRange(NetworkUtils.GetTimeStamp() - DateTimeOffset.UtcNow.ToUnixTimeSeconds(), -5, 5);
+                Assert.InRange(NetworkUtils.GetTimeStampMS() - DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), -5000, 5000);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("TZ", zone);
+                TimeZoneInfo.ClearCachedData();
+            }
+        }
+
+        [Fact]
         public void SettingsKeepColonsInValuesAndTakeOnlyTrueOrFalseAsBool()
         {
             string folder = Directory.CreateTempSubdirectory("dradedex-cfg").FullName;

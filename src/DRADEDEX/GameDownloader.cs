@@ -87,14 +87,11 @@ namespace DRADEDEX
                         result = false;
                     }
                 }
-                catch (System.Net.WebException ex)
+                catch (System.Net.WebException)
                 {
-                    // A timeout is not counted as a failure; result stays true, so a server that
-                    // only times out never clears IsConnecting.
-                    if (ex.Status != System.Net.WebExceptionStatus.Timeout)
-                    {
-                        result = false;
-                    }
+                    // A timeout counts as a failure too, so a link that only times out is
+                    // reported as down like a refused one.
+                    result = false;
                 }
                 finally
                 {
@@ -118,8 +115,8 @@ namespace DRADEDEX
                     }
 
                     // After a failure the next check is due in about one second instead of the
-                    // full interval; Update overwrote the timer with DetectInteval when the check
-                    // started, and this runs later on the task.
+                    // full interval; Update set the timer to DetectInteval before the check
+                    // started, so this value is kept.
                     m_NextDetectLeftTime = 1f;
                 }
                 else
@@ -158,8 +155,8 @@ namespace DRADEDEX
             // below zero.
             if (m_NextDetectLeftTime <= 0 && !m_IsDetecting)
             {
-                StartCheck();
                 m_NextDetectLeftTime = DetectInteval;
+                StartCheck();
             }
             else
             {

@@ -840,6 +840,8 @@ namespace DRADEDEX
 
                 private bool m_IsInitFinish;
 
+                public bool HasError { get; private set; }
+
                 private string m_UnzipTargetPath = "";
 
                 public void Init(string targetPath)
@@ -873,7 +875,6 @@ namespace DRADEDEX
                             }
                         }
                     }
-                    m_IsInitFinish = true;
                     CheckUnzipQueue();
                 }
 
@@ -881,6 +882,9 @@ namespace DRADEDEX
                 {
                     lock (m_WaitUnzipFileInfos)
                     {
+                        // Set under the lock, so an archive queued meanwhile is started either
+                        // here or by AddToUnZipQueue, never by both.
+                        m_IsInitFinish = true;
                         if (m_WaitUnzipFileInfos.Count > 0)
                         {
                             foreach (var item in m_WaitUnzipFileInfos)
@@ -926,8 +930,8 @@ namespace DRADEDEX
                     }
                     if (Path.DirectorySeparatorChar == '\\')
                     {
-                        dest = "\\\\?\\" + dest;
-                        source = "\\\\?\\" + source;
+                        dest = "\\\\?\\" + Path.GetFullPath(dest);
+                        source = "\\\\?\\" + Path.GetFullPath(source);
                     }
 
                     System.IO.FileInfo destInfo = new System.IO.FileInfo(dest);
@@ -988,6 +992,7 @@ namespace DRADEDEX
                         {
                             m_WaitUnzipFileInfos.Clear();
                             m_CalculateFinished.Clear();
+                            HasError = false;
                         }
                     }
                 }
@@ -1030,100 +1035,111 @@ namespace DRADEDEX
 
                     public void Do_Thread(object state)
                     {
-                        bool tempFile = false;
-                        string filePath = m_DownloadFileInfo.FullFilePath;
-                        string zipFilePath = filePath;
-                        string dDir = DestDir;
-                        // Paths longer than 240 characters, either the archive itself or any entry
-                        // joined to the target folder, are unpacked in a "gftemp" folder at the
-                        // drive root first. The files are then moved into place with "\\?\" paths on
-                        // Windows, which get around the classic Windows path limit.
-                        if (m_DownloadFileInfo.FullFilePath.Length > 240)
+                        try
                         {
-                            tempFile = true;
-                        }
-                        if (!tempFile)
-                        {
-                            //检查压缩包里是否有长名子
-                            using (ZipFile zip = new ZipFile(filePath))
+                            bool tempFile = false;
+                            string filePath = m_DownloadFileInfo.FullFilePath;
+                            string zipFilePath = filePath;
+                            string dDir = DestDir;
+                            // Paths longer than 240 characters, either the archive itself or any entry
+                            // joined to the target folder, are unpacked in a "gftemp" folder at the
+                            // drive root first. The files are then moved into place with "\\?\" paths on
+                            // Windows, which get around the classic Windows path limit.
+                            if (m_DownloadFileInfo.FullFilePath.Length > 240)
                             {
-                                foreach (string fileName in zip.EntryFileNames)
+                                tempFile = true;
+                            }
+                            if (!tempFile)
+                            {
+                                //检查压缩包里是否有长名子
+                                using (ZipFile zip = new ZipFile(filePath))
                                 {
-                                    if ((DestDir + "/" + fileName).Length > 240)
+                                    foreach (string fileName in zip.EntryFileNames)
                                     {
-                                        tempFile = true;
-                                        break;
+                                        if ((DestDir + "/" + fileName).Length > 240)
+                                        {
+                                            tempFile = true;
+                                            break;
+                                        }
                                     }
                                 }
-                            }
-                        }
-                        if (tempFile)
-                        {
-                            string fileName = Path.GetFileName(filePath);
-                            dDir = Path.GetPathRoot(filePath) + "/" + GF_TEMP_PATH;
-                            if (!Directory.Exists(dDir))
-                            {
-                                Directory.CreateDirectory(dDir);
-                            }
-                            zipFilePath = Path.Combine(dDir, fileName);
-                            string longPathPrefix = Path.DirectorySeparatorChar == '\\' ? "\\\\?\\" : "";
-                            System.IO.FileInfo originInfo = new System.IO.FileInfo(longPathPrefix + filePath);
-                            originInfo.CopyTo(longPathPrefix + zipFilePath, true);
-                        }
-
-                        // UnZipFiles gathers every entry name separated by "\n". The repair pass
-                        // later splits this list to check that each unpacked file still exists.
-                        m_DownloadFileInfo.UnZipFiles = string.Empty;
-                        using (ZipFile zip = new ZipFile(zipFilePath))
-                        {
-                            foreach (ZipEntry zipEntry in zip.Entries)
-                            {
-                                if (string.IsNullOrEmpty(m_DownloadFileInfo.UnZipFiles))
-                                {
-                                    m_DownloadFileInfo.UnZipFiles = zipEntry.FileName;
-                                }
-                                else
-                                {
-                                    m_DownloadFileInfo.UnZipFiles += "\n" + zipEntry.FileName;
-                                }
-                            }
-                            zip.ExtractProgress += ExtractProgress;
-                            foreach (ZipEntry zipEntry in zip.Entries)
-                            {
-                                // Entries whose joined path would leave the extract folder, for
-                                // example through "..", are logged and skipped rather than
-                                // written.
-                                if (!IsPathInside(dDir, Path.Combine(dDir, zipEntry.FileName)))
-                                {
-                                    Logger.Error(" UnZip skip entry " + zipEntry.FileName + " in " + zipFilePath);
-                                    continue;
-                                }
-                                zipEntry.Extract(dDir, ExtractExistingFileAction.OverwriteSilently);
                             }
                             if (tempFile)
                             {
-                                foreach (string fileName in zip.EntryFileNames)
+                                string fileName = Path.GetFileName(filePath);
+                                dDir = Path.Combine(Path.GetPathRoot(filePath), GF_TEMP_PATH);
+                                if (!Directory.Exists(dDir))
                                 {
-                                    string tempFilePath = Path.Combine(dDir, fileName);
-                                    string destPath = Path.Combine(DestDir, fileName);
-                                    // The same containment check runs on both sides of the move,
-                                    // so a skipped entry is never moved either.
-                                    if (!IsPathInside(dDir, tempFilePath) || !IsPathInside(DestDir, destPath))
+                                    Directory.CreateDirectory(dDir);
+                                }
+                                zipFilePath = Path.Combine(dDir, fileName);
+                                string longPathPrefix = Path.DirectorySeparatorChar == '\\' ? "\\\\?\\" : "";
+                                System.IO.FileInfo originInfo = new System.IO.FileInfo(longPathPrefix + Path.GetFullPath(filePath));
+                                originInfo.CopyTo(longPathPrefix + Path.GetFullPath(zipFilePath), true);
+                            }
+
+                            // UnZipFiles gathers every entry name separated by "\n". The repair pass
+                            // later splits this list to check that each unpacked file still exists.
+                            m_DownloadFileInfo.UnZipFiles = string.Empty;
+                            using (ZipFile zip = new ZipFile(zipFilePath))
+                            {
+                                foreach (ZipEntry zipEntry in zip.Entries)
+                                {
+                                    if (string.IsNullOrEmpty(m_DownloadFileInfo.UnZipFiles))
                                     {
+                                        m_DownloadFileInfo.UnZipFiles = zipEntry.FileName;
+                                    }
+                                    else
+                                    {
+                                        m_DownloadFileInfo.UnZipFiles += "\n" + zipEntry.FileName;
+                                    }
+                                }
+                                zip.ExtractProgress += ExtractProgress;
+                                foreach (ZipEntry zipEntry in zip.Entries)
+                                {
+                                    // Entries whose joined path would leave the extract folder, for
+                                    // example through "..", are logged and skipped rather than
+                                    // written.
+                                    if (!IsPathInside(dDir, Path.Combine(dDir, zipEntry.FileName)))
+                                    {
+                                        Logger.Error(" UnZip skip entry " + zipEntry.FileName + " in " + zipFilePath);
                                         continue;
                                     }
-                                    MoveFileOverwrite(tempFilePath, destPath);
+                                    zipEntry.Extract(dDir, ExtractExistingFileAction.OverwriteSilently);
+                                }
+                                if (tempFile)
+                                {
+                                    foreach (string fileName in zip.EntryFileNames)
+                                    {
+                                        string tempFilePath = Path.Combine(dDir, fileName);
+                                        string destPath = Path.Combine(DestDir, fileName);
+                                        // The same containment check runs on both sides of the move,
+                                        // so a skipped entry is never moved either.
+                                        if (!IsPathInside(dDir, tempFilePath) || !IsPathInside(DestDir, destPath))
+                                        {
+                                            continue;
+                                        }
+                                        MoveFileOverwrite(tempFilePath, destPath);
+                                    }
                                 }
                             }
+                            // The archive is deleted after extraction. When a temp copy was used, both
+                            // the copy and the original download are removed.
+                            DeleteFileIfExist(zipFilePath);
+                            if (filePath != zipFilePath)
+                            {
+                                DeleteFileIfExist(filePath);
+                            }
+                            m_UnZipProgram.RemoveFromUnZipQueue(this, m_DownloadFileInfo);
                         }
-                        // The archive is deleted after extraction. When a temp copy was used, both
-                        // the copy and the original download are removed.
-                        DeleteFileIfExist(zipFilePath);
-                        if (filePath != zipFilePath)
+                        catch (Exception e)
                         {
-                            DeleteFileIfExist(filePath);
+                            // An archive that fails to unpack, for example on a full disk, stays
+                            // on disk and is reported as an unpack error instead of ending the
+                            // process on this worker thread.
+                            Logger.Error(" UnZip error " + e.Message + " file " + m_DownloadFileInfo.FullFilePath);
+                            m_UnZipProgram.HasError = true;
                         }
-                        m_UnZipProgram.RemoveFromUnZipQueue(this, m_DownloadFileInfo);
                     }
 
                     private void ExtractProgress(object sender, ExtractProgressEventArgs extractProgressEventArgs)
@@ -1866,6 +1882,11 @@ namespace DRADEDEX
                     m_UnZipProgram.Init(m_CachePath);
                 }
 
+                public bool HasUnZipError()
+                {
+                    return m_UnZipProgram.HasError;
+                }
+
                 public override void RemoveErrorFiles(List<string> errorFiles)
                 {
                     base.RemoveErrorFiles(errorFiles);
@@ -2004,7 +2025,11 @@ namespace DRADEDEX
                                 break;
                             }
                         }
-                        m_UnZipFileInfos.RemoveAt(index);
+                        // An archive whose unpack ended after Stop cleared the list is not in it.
+                        if (index != -1)
+                        {
+                            m_UnZipFileInfos.RemoveAt(index);
+                        }
                         m_VersionUnZipIndex.WriteFile(downloadFileInfo.FileName, Encoding.ASCII.GetBytes(downloadFileInfo.UnZipFiles));
                     }
                     // Unpack progress counts archives, not bytes. With 10 archives and 3 still
@@ -2106,6 +2131,10 @@ namespace DRADEDEX
                         case UpdateState.WaitingSubUpdaterFinish:
                             m_AssetbundleDownloader.Update();
                             m_CriWareDownloader.Update();
+                            if (m_CriWareDownloader.HasUnZipError())
+                            {
+                                ErrorType = 99903;
+                            }
                             if (m_AssetbundleDownloader.UpdateState == UpdateState.Finish && m_CriWareDownloader.UpdateState == UpdateState.Finish)
                             {
                                 m_UpdateState = UpdateState.Finish;
@@ -2203,6 +2232,7 @@ namespace DRADEDEX
 
                 public void Restart()
                 {
+                    ErrorType = 0;
                     Start();
                     m_AssetbundleDownloader.TryCollectDownloadFile();
                     m_CriWareDownloader.TryCollectDownloadFile();

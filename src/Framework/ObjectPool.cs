@@ -165,13 +165,18 @@ namespace Framework
                 default:
                 {
                     // Lookup uses T, not the runtime type of obj. A missing parameterless Clear is
-                    // cached as null, so reflection runs once per T.
+                    // cached as null, so reflection runs once per T. The cache is shared by every
+                    // pool of T and the global store, so it has a lock of its own.
                     var type = typeof(T);
-                    if (!s_ClearFunc.TryGetValue(type, out var method))
+                    MethodInfo method;
+                    lock (s_ClearFunc)
                     {
-                        method = type.GetMethod("Clear");
-                        if (method != null && method.GetParameters().Length != 0) method = null;
-                        s_ClearFunc.Add(type, method);
+                        if (!s_ClearFunc.TryGetValue(type, out method))
+                        {
+                            method = type.GetMethod("Clear");
+                            if (method != null && method.GetParameters().Length != 0) method = null;
+                            s_ClearFunc.Add(type, method);
+                        }
                     }
 
                     method?.Invoke(obj, null);
