@@ -229,9 +229,9 @@ namespace DRADEDEX
             // choice is never overwritten here.
             if(mVoiceChannel != VoiceChannel.NONE)
             {
-                if(GameSettingConfig.CheckHasAttribute("AvgVoiceKey") == false)
+                if(GameSettingConfig.CheckHasAttribute(GameProcess.ClientConfig.PREF_KEY_AGEVOICEKEY) == false)
                 {
-                    GameSettingConfig.SetULong("AvgVoiceKey", (ulong)mVoiceChannel);
+                    GameSettingConfig.SetULong(GameProcess.ClientConfig.PREF_KEY_AGEVOICEKEY, (ulong)mVoiceChannel);
                 }
             }
         }

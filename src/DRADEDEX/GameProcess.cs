@@ -380,13 +380,13 @@ namespace DRADEDEX
                 TimeSpan ts2 = m_Stopwatch.Elapsed;
                 // A tick is 100 ns, so dividing by 10^7 gives seconds. The stopwatch is restarted
                 // right after, so each call measures only the time since the previous call.
-                float deltaSeconds = (float)(ts2.Ticks / 10000000f);
+                float deltaSeconds = (float)ts2.Ticks / TimeSpan.TicksPerSecond;
                 m_Stopwatch.Restart();
                 #endregion
                 if (!CheckDiskSpace(deltaSeconds))
                 {
                     m_StateHaveError = true;
-                    return 99901;
+                    return ErrorCode.DiskSpaceNotEnough;
                 }
 
                 int errorType = 0;
@@ -422,9 +422,9 @@ namespace DRADEDEX
 
                     if (m_NetworkDetect != null && !m_NetworkDetect.IsConnecting)
                     {
-                        Logger.Error(" NetworkError: " + 99904);
+                        Logger.Error(" NetworkError: " + ErrorCode.NetworkError);
                         m_StateHaveError = true;
-                        return 99904;
+                        return ErrorCode.NetworkError;
                     }
 
                     Singleton<DownloadManager>.Instance.SysUpdate(deltaSeconds, deltaSeconds);
@@ -1520,19 +1520,19 @@ namespace DRADEDEX
 
                 void SetTotalNeedDownloadSize(long size)
                 {
-                    m_LoaderState[0].Total = size;
+                    m_LoaderState[(int)GameResourceUpdaterType.Download].Total = size;
                 }
 
                 void SetCurrentDownloadSize(long size)
                 {
-                    m_LoaderState[0].Current = size;
+                    m_LoaderState[(int)GameResourceUpdaterType.Download].Current = size;
                 }
 
                 void UpdateDownloadInfo(long totalNeedDownloadSize)
                 {
-                    LoaderStateInfo downloadState = m_LoaderState[0];
+                    LoaderStateInfo downloadState = m_LoaderState[(int)GameResourceUpdaterType.Download];
                     downloadState.Current = downloadState.Total - totalNeedDownloadSize;
-                    m_LoaderState[0] = downloadState;
+                    m_LoaderState[(int)GameResourceUpdaterType.Download] = downloadState;
                 }
 
                 public void Update()
@@ -2034,8 +2034,8 @@ namespace DRADEDEX
                     }
                     // Unpack progress counts archives, not bytes. With 10 archives and 3 still
                     // unpacking, it reads 7 of 10.
-                    m_LoaderState[1].Current = m_NeedUpdateFileInfos.Count - m_UnZipFileInfos.Count;
-                    m_LoaderState[1].Total = m_NeedUpdateFileInfos.Count;
+                    m_LoaderState[(int)GameResourceUpdaterType.Unzip].Current = m_NeedUpdateFileInfos.Count - m_UnZipFileInfos.Count;
+                    m_LoaderState[(int)GameResourceUpdaterType.Unzip].Total = m_NeedUpdateFileInfos.Count;
                 }
 
                 public override void Stop()
@@ -2133,7 +2133,7 @@ namespace DRADEDEX
                             m_CriWareDownloader.Update();
                             if (m_CriWareDownloader.HasUnZipError())
                             {
-                                ErrorType = 99903;
+                                ErrorType = ErrorCode.UnZipError;
                             }
                             if (m_AssetbundleDownloader.UpdateState == UpdateState.Finish && m_CriWareDownloader.UpdateState == UpdateState.Finish)
                             {
@@ -2220,7 +2220,7 @@ namespace DRADEDEX
 
                 private void OnRequestVersionFileFailure(object sender, List<DownloadFailedInfo> e)
                 {
-                    ErrorType = 99902;
+                    ErrorType = ErrorCode.DownloadError;
                 }
 
                 public void RemoveVersionIndex(List<string> errorFiles)
@@ -2422,7 +2422,7 @@ namespace DRADEDEX
                 m_ReqVersionTime--;
                 if (m_ReqVersionTime < 0)
                 {
-                    OnError(99902);
+                    OnError(ErrorCode.DownloadError);
                     return;
                 }
                 m_WaitRequrieVersionAgain = true;
@@ -2590,15 +2590,15 @@ namespace DRADEDEX
                     switch (m_RepairState)
                     {
                         case RepairState.Repair_Node:
-                            return 0;
+                            return (int)UpdateState.None;
                         case RepairState.Repair_Res:
-                            return 7;
+                            return (int)UpdateState.WaitingDownloading;
                         case RepairState.Repair_Table:
-                            return 7;
+                            return (int)UpdateState.WaitingDownloading;
                         case RepairState.Repair_Code:
-                            return 7;
+                            return (int)UpdateState.WaitingDownloading;
                         default:
-                            return 11;
+                            return (int)UpdateState.Finish;
                     }
                 }
             }
@@ -3263,11 +3263,11 @@ namespace DRADEDEX
             {
                 if (errotType == UpCodeState.UnzipError)
                 {
-                    ErrorType = 99903;
+                    ErrorType = ErrorCode.UnZipError;
                 }
                 else if (errotType == UpCodeState.DownError)
                 {
-                    ErrorType = 99902;
+                    ErrorType = ErrorCode.DownloadError;
                 }
             }
 
@@ -3978,11 +3978,11 @@ namespace DRADEDEX
             {
                 if (errotType == UpCodeState.UnzipError)
                 {
-                    ErrorType = 99903;
+                    ErrorType = ErrorCode.UnZipError;
                 }
                 else if (errotType == UpCodeState.DownError)
                 {
-                    ErrorType = 99902;
+                    ErrorType = ErrorCode.DownloadError;
                 }
             }
             public int GetErrorType()
