@@ -9,10 +9,10 @@ public class DiskSpaceUtils
     {
         try
         {
-            System.IO.DriveInfo d = new System.IO.DriveInfo(driveName);
-            if (d.IsReady == true)
+            System.IO.DriveInfo drive = new System.IO.DriveInfo(driveName);
+            if (drive.IsReady)
             {
-                return d.TotalFreeSpace;
+                return drive.TotalFreeSpace;
             }
 
             return long.MaxValue;

@@ -85,15 +85,15 @@ public class GameSettingConfig
         /// bool.TryParse accepts only "True" or "False" in any letter case, with optional
         /// surrounding spaces. Anything else, such as "1", returns the default.
         /// </summary>
-        public static bool GetBool(string attr, bool defaultInt = false)
+        public static bool GetBool(string attr, bool defaultBool = false)
         {
             if (!CheckHasAttribute(attr))
-                return defaultInt;
+                return defaultBool;
 
             bool retBool;
             if (!bool.TryParse(_localGameConfigDic[attr], out retBool))
             {
-                return defaultInt;
+                return defaultBool;
             }
 
             return retBool;
@@ -132,10 +132,10 @@ public class GameSettingConfig
             SaveGameConfig();
         }
 
-        public static ulong GetULong(string attr, ulong defaultFloat = 0)
+        public static ulong GetULong(string attr, ulong defaultULong = 0)
         {
             if (!CheckHasAttribute(attr))
-                return defaultFloat;
+                return defaultULong;
             ulong retLong;
 
             if (UInt64.TryParse(_localGameConfigDic[attr], out retLong))
@@ -143,7 +143,7 @@ public class GameSettingConfig
                 return retLong;
             }
 
-            return defaultFloat;
+            return defaultULong;
         }
 
         public static void SetULong(string attr, UInt64 value)

@@ -69,16 +69,16 @@ namespace DRADEDEX
 
             Task t = new Task(() => {
                 bool result = true;
-                HttpWebRequest _request = null;
-                HttpWebResponse _response = null;
+                HttpWebRequest request = null;
+                HttpWebResponse response = null;
 
                 try
                 {
-                    _request = (HttpWebRequest)WebRequest.Create(m_TargetUrl);
-                    _request.Timeout = 5000;
-                    _request.Credentials = CredentialCache.DefaultNetworkCredentials;
-                    _response = (HttpWebResponse)_request.GetResponse();
-                    if (_response.StatusCode == HttpStatusCode.OK)
+                    request = (HttpWebRequest)WebRequest.Create(m_TargetUrl);
+                    request.Timeout = 5000;
+                    request.Credentials = CredentialCache.DefaultNetworkCredentials;
+                    response = (HttpWebResponse)request.GetResponse();
+                    if (response.StatusCode == HttpStatusCode.OK)
                     {
                         result = true;
                     }
@@ -95,13 +95,13 @@ namespace DRADEDEX
                 }
                 finally
                 {
-                    if (_request != null)
+                    if (request != null)
                     {
-                        _request.Abort();
+                        request.Abort();
                     }
-                    if (_response != null)
+                    if (response != null)
                     {
-                        _response.Dispose();
+                        response.Dispose();
                     }
                 }
 

@@ -154,13 +154,13 @@ namespace DRADEDEX
                 }
                 // The full path of a running PCLauncher, if one is found, is stored in the
                 // settings.
-                Process[] pcl = Process.GetProcessesByName("PCLauncher");
-                if (pcl.Length > 0 && pcl[0] != null && pcl[0].MainModule != null)
+                Process[] launcherProcesses = Process.GetProcessesByName("PCLauncher");
+                if (launcherProcesses.Length > 0 && launcherProcesses[0] != null && launcherProcesses[0].MainModule != null)
                 {
-                    var o = new System.IO.FileInfo(pcl[0].MainModule.FileName);
-                    if (o.Exists)
+                    var launcherFile = new System.IO.FileInfo(launcherProcesses[0].MainModule.FileName);
+                    if (launcherFile.Exists)
                     {
-                        GameSettingConfig.SetString(ClientConfig.PREF_CLIENT_PATH, o.FullName);
+                        GameSettingConfig.SetString(ClientConfig.PREF_CLIENT_PATH, launcherFile.FullName);
                     }
 
 
@@ -205,13 +205,13 @@ namespace DRADEDEX
         }
         void InternalInitState()
         {
-            var GameClientState = new GameClientState();
+            var clientState = new GameClientState();
             m_FileSystemManager = new FileSystemManager();
             m_FileSystemManager.SetFileSystemHelper(new DefaultFileSystemHelper());
             m_FixState = new Repair(m_FileSystemManager);
             // Order matters. Index 0 must be the client state, because Init casts it to pass
             // client data, and index 1 the resource state, which TotalDownloadSize reads.
-            m_States = new IState[] { GameClientState, new GameResourceState(m_FileSystemManager) };
+            m_States = new IState[] { clientState, new GameResourceState(m_FileSystemManager) };
             m_Index = new bool[m_States.Length];
         }
         public void InitFix()
@@ -377,10 +377,10 @@ namespace DRADEDEX
                 #region 算时间增量
                 if (m_Paused)
                     return 1;
-                TimeSpan ts2 = m_Stopwatch.Elapsed;
+                TimeSpan elapsed = m_Stopwatch.Elapsed;
                 // A tick is 100 ns, so dividing by 10^7 gives seconds. The stopwatch is restarted
                 // right after, so each call measures only the time since the previous call.
-                float deltaSeconds = (float)ts2.Ticks / TimeSpan.TicksPerSecond;
+                float deltaSeconds = (float)elapsed.Ticks / TimeSpan.TicksPerSecond;
                 m_Stopwatch.Restart();
                 #endregion
                 if (!CheckDiskSpace(deltaSeconds))
@@ -514,8 +514,8 @@ namespace DRADEDEX
             // The remaining download is padded by 30% to leave room for unpacking. For example, 1
             // GB still to fetch needs 1.3 GB free on the client drive, otherwise Update reports
             // 99901.
-            var speed = (TotalSize() - CurrentSize()) * 1.3f;
-            if (speed > freeSpace)
+            var neededSpace = (TotalSize() - CurrentSize()) * 1.3f;
+            if (neededSpace > freeSpace)
             {
                 m_LastCheckDiskState = false;
 
@@ -1015,13 +1015,13 @@ namespace DRADEDEX
                     private DownloadFileInfo m_DownloadFileInfo;
                     private UnZipProgram m_UnZipProgram;
                     private readonly byte[] m_ReadCache = new byte[1024];
-                    private string DestDir = "";
+                    private string m_DestDir = "";
                     
                     public void Init(UnZipProgram program, DownloadFileInfo downloadFileInfo, string unzipDir)
                     {
                         m_DownloadFileInfo = downloadFileInfo;
                         m_UnZipProgram = program;
-                        DestDir = unzipDir;
+                        m_DestDir = unzipDir;
                     }
 
                     public void Clear()
@@ -1029,7 +1029,7 @@ namespace DRADEDEX
                         Result = null;
                         m_DownloadFileInfo = default(DownloadFileInfo);
                         m_UnZipProgram = null;
-                        DestDir = null;
+                        m_DestDir = null;
                         Array.Clear(m_ReadCache, 0, m_ReadCache.Length);
                     }
 
@@ -1040,7 +1040,7 @@ namespace DRADEDEX
                             bool tempFile = false;
                             string filePath = m_DownloadFileInfo.FullFilePath;
                             string zipFilePath = filePath;
-                            string dDir = DestDir;
+                            string extractDir = m_DestDir;
                             // Paths longer than 240 characters, either the archive itself or any entry
                             // joined to the target folder, are unpacked in a "gftemp" folder at the
                             // drive root first. The files are then moved into place with "\\?\" paths on
@@ -1056,7 +1056,7 @@ namespace DRADEDEX
                                 {
                                     foreach (string fileName in zip.EntryFileNames)
                                     {
-                                        if ((DestDir + "/" + fileName).Length > 240)
+                                        if ((m_DestDir + "/" + fileName).Length > 240)
                                         {
                                             tempFile = true;
                                             break;
@@ -1067,12 +1067,12 @@ namespace DRADEDEX
                             if (tempFile)
                             {
                                 string fileName = Path.GetFileName(filePath);
-                                dDir = Path.Combine(Path.GetPathRoot(filePath), GF_TEMP_PATH);
-                                if (!Directory.Exists(dDir))
+                                extractDir = Path.Combine(Path.GetPathRoot(filePath), GF_TEMP_PATH);
+                                if (!Directory.Exists(extractDir))
                                 {
-                                    Directory.CreateDirectory(dDir);
+                                    Directory.CreateDirectory(extractDir);
                                 }
-                                zipFilePath = Path.Combine(dDir, fileName);
+                                zipFilePath = Path.Combine(extractDir, fileName);
                                 string longPathPrefix = Path.DirectorySeparatorChar == '\\' ? "\\\\?\\" : "";
                                 System.IO.FileInfo originInfo = new System.IO.FileInfo(longPathPrefix + Path.GetFullPath(filePath));
                                 originInfo.CopyTo(longPathPrefix + Path.GetFullPath(zipFilePath), true);
@@ -1100,22 +1100,22 @@ namespace DRADEDEX
                                     // Entries whose joined path would leave the extract folder, for
                                     // example through "..", are logged and skipped rather than
                                     // written.
-                                    if (!IsPathInside(dDir, Path.Combine(dDir, zipEntry.FileName)))
+                                    if (!IsPathInside(extractDir, Path.Combine(extractDir, zipEntry.FileName)))
                                     {
                                         Logger.Error(" UnZip skip entry " + zipEntry.FileName + " in " + zipFilePath);
                                         continue;
                                     }
-                                    zipEntry.Extract(dDir, ExtractExistingFileAction.OverwriteSilently);
+                                    zipEntry.Extract(extractDir, ExtractExistingFileAction.OverwriteSilently);
                                 }
                                 if (tempFile)
                                 {
                                     foreach (string fileName in zip.EntryFileNames)
                                     {
-                                        string tempFilePath = Path.Combine(dDir, fileName);
-                                        string destPath = Path.Combine(DestDir, fileName);
+                                        string tempFilePath = Path.Combine(extractDir, fileName);
+                                        string destPath = Path.Combine(m_DestDir, fileName);
                                         // The same containment check runs on both sides of the move,
                                         // so a skipped entry is never moved either.
-                                        if (!IsPathInside(dDir, tempFilePath) || !IsPathInside(DestDir, destPath))
+                                        if (!IsPathInside(extractDir, tempFilePath) || !IsPathInside(m_DestDir, destPath))
                                         {
                                             continue;
                                         }
@@ -1150,7 +1150,7 @@ namespace DRADEDEX
 
             protected class CompareCodeCalculator
             {
-                private readonly Dictionary<string, DownloadingInfo> m_WaitCalculateCRC32FileInfos = new Dictionary<string, DownloadingInfo>();
+                private readonly Dictionary<string, DownloadingInfo> m_WaitCalculateFileInfos = new Dictionary<string, DownloadingInfo>();
                 private readonly List<DownloadingInfo> m_CalculateFinished = new List<DownloadingInfo>();
 
                 private readonly ObjectPool<MD5Calculator> m_CalculatorPool = new ObjectPool<MD5Calculator>(8);
@@ -1161,14 +1161,14 @@ namespace DRADEDEX
                     private DownloadingInfo m_DownloadFileInfo;
                     private CompareCodeCalculator m_CompareCodeCalculator;
                     private readonly byte[] m_ReadCache = new byte[1024];
-                    private System.Security.Cryptography.MD5CryptoServiceProvider get_md5 = new System.Security.Cryptography.MD5CryptoServiceProvider();
+                    private System.Security.Cryptography.MD5CryptoServiceProvider m_MD5 = new System.Security.Cryptography.MD5CryptoServiceProvider();
                     public void Calculate_Thread(object state)
                     {
                         using (FileStream stream = File.OpenRead(m_DownloadFileInfo.FileInfo.FullFilePath))
                         {
                             // The hash is written as uppercase hex without dashes, the same form
                             // the repair pass compares.
-                            string retval = System.BitConverter.ToString(get_md5.ComputeHash(stream));
+                            string retval = System.BitConverter.ToString(m_MD5.ComputeHash(stream));
                             this.Result = retval.Replace("-", "");
                             m_CompareCodeCalculator.RemoveFromCalculateList(this, m_DownloadFileInfo);
 
@@ -1192,9 +1192,9 @@ namespace DRADEDEX
 
                 public void AddToCalculateList(DownloadingInfo downloadFileInfo)
                 {
-                    lock (m_WaitCalculateCRC32FileInfos)
+                    lock (m_WaitCalculateFileInfos)
                     {
-                        m_WaitCalculateCRC32FileInfos.Add(downloadFileInfo.FileInfo.FileName, downloadFileInfo);
+                        m_WaitCalculateFileInfos.Add(downloadFileInfo.FileInfo.FileName, downloadFileInfo);
                         var task = m_CalculatorPool.Acquire();
                         task.Init(this, downloadFileInfo);
                         ThreadPool.QueueUserWorkItem(task.Calculate_Thread);
@@ -1203,13 +1203,13 @@ namespace DRADEDEX
 
                 private void RemoveFromCalculateList(IRecyclable recyclable, DownloadingInfo downloadFileInfo)
                 {
-                    lock (m_WaitCalculateCRC32FileInfos)
+                    lock (m_WaitCalculateFileInfos)
                     {
                         lock (m_CalculateFinished)
                         {
                             MD5Calculator task = (MD5Calculator)recyclable;
 
-                            m_WaitCalculateCRC32FileInfos.Remove(downloadFileInfo.FileInfo.FileName);
+                            m_WaitCalculateFileInfos.Remove(downloadFileInfo.FileInfo.FileName);
                             DownloadingInfo downloadFileInfoLocal = downloadFileInfo;
 
                             downloadFileInfoLocal.CompareCode = task.Result;
@@ -1221,11 +1221,11 @@ namespace DRADEDEX
                 }
                 public bool IsEmpty()
                 {
-                    lock (m_WaitCalculateCRC32FileInfos)
+                    lock (m_WaitCalculateFileInfos)
                     {
                         lock (m_CalculateFinished)
                         {
-                            if (m_WaitCalculateCRC32FileInfos.Count == 0 && m_CalculateFinished.Count == 0)
+                            if (m_WaitCalculateFileInfos.Count == 0 && m_CalculateFinished.Count == 0)
                                 return true;
                         }
                     }
@@ -1233,7 +1233,7 @@ namespace DRADEDEX
                 }
                 public void GetResult(List<DownloadingInfo> compareCodeCalculateCache)
                 {
-                    lock (m_WaitCalculateCRC32FileInfos)
+                    lock (m_WaitCalculateFileInfos)
                     {
                         lock (m_CalculateFinished)
                         {
@@ -1245,11 +1245,11 @@ namespace DRADEDEX
 
                 public void Clear()
                 {
-                    lock (m_WaitCalculateCRC32FileInfos)
+                    lock (m_WaitCalculateFileInfos)
                     {
                         lock (m_CalculateFinished)
                         {
-                            m_WaitCalculateCRC32FileInfos.Clear();
+                            m_WaitCalculateFileInfos.Clear();
                             m_CalculateFinished.Clear();
                         }
                     }
@@ -1464,7 +1464,7 @@ namespace DRADEDEX
                 public virtual void TryCollectDownloadFile()
                 {
                     m_LeftDownloadFileInfos.Clear();
-                    long toTalSize = 0;
+                    long totalSize = 0;
                     long curSize = 0;
                     foreach (var downloadFileInfo in m_NeedUpdateFileInfos)
                     {
@@ -1486,9 +1486,9 @@ namespace DRADEDEX
                             m_LeftDownloadFileInfos.Enqueue(downloadFileInfo.Value);
                         }
 
-                        toTalSize += downloadFileInfo.Value.FileSize;
+                        totalSize += downloadFileInfo.Value.FileSize;
                     }
-                    SetTotalNeedDownloadSize(toTalSize);
+                    SetTotalNeedDownloadSize(totalSize);
                     if (!CommonFrameWork.Singleton<GameProcess>.Instance.FixMode())
                     {
                         SetCurrentDownloadSize(curSize);
@@ -1741,10 +1741,10 @@ namespace DRADEDEX
                         }
                     }
 
-                    foreach (var downloadingInfo2 in m_DownloadingFiles)
+                    foreach (var downloadingInfo in m_DownloadingFiles)
                     {
-                        totalDownloadingSize += downloadingInfo2.Value.FileInfo.FileSize;
-                        downloadingSize += downloadingInfo2.Value.DownloadingSize;
+                        totalDownloadingSize += downloadingInfo.Value.FileInfo.FileSize;
+                        downloadingSize += downloadingInfo.Value.DownloadingSize;
                     }
                 }
 
@@ -1921,12 +1921,12 @@ namespace DRADEDEX
                     String resPath = nameArray[1];
                     if(nameArray.Length>=2)
                     {
-                        List<String> id = GFUtils.GetVoiceChannelPrefixList();
-                        for(int i=0;i<id.Count;i++)
+                        List<String> prefixList = GFUtils.GetVoiceChannelPrefixList();
+                        for(int i=0;i<prefixList.Count;i++)
                         {
-                            if(resPath.StartsWith(id[i]))
+                            if(resPath.StartsWith(prefixList[i]))
                             {
-                                if(!voicePrefix.Equals(id[i])) return false;
+                                if(!voicePrefix.Equals(prefixList[i])) return false;
                             }  
                         }
                     }
@@ -2089,9 +2089,9 @@ namespace DRADEDEX
                 readonly Dictionary<string, DownloadFileInfo> m_NeedUpdateFileInfos = new Dictionary<string, DownloadFileInfo>(2048);
 
                 private FileSystemManager m_FileSystemManager;
-                public GameResourceUpdater(GameResourceState mOwner, FileSystemManager fileSystemManager)
+                public GameResourceUpdater(GameResourceState owner, FileSystemManager fileSystemManager)
                 {
-                    m_Owner = mOwner;
+                    m_Owner = owner;
                     m_UpdateState = UpdateState.None;
                     m_FileSystemManager = fileSystemManager;
                 }
@@ -2170,50 +2170,50 @@ namespace DRADEDEX
                     }
                     m_AssetbundleDownloader.Init(m_Owner.m_AssetBundleCachePath, m_FileSystemManager);
                     m_CriWareDownloader.Init(m_Owner.m_AssetBundleCachePath, m_FileSystemManager);
-                    foreach (string item in File.ReadLines(m_Owner.m_LocalCacheVersionTxtPath))
+                    foreach (string line in File.ReadLines(m_Owner.m_LocalCacheVersionTxtPath))
                     {
                         
                         // Each Version.txt line is "relativePath#md5#size", optionally followed by
                         // "#url". relativePath is a format string whose {0} is replaced once with
                         // the download URL and once with the cache folder. Lines with fewer than 3
                         // fields are skipped, and a non-numeric size throws from long.Parse.
-                        string[] array = item.Split('#');
-                        if(array.Length < 3)
+                        string[] fields = line.Split('#');
+                        if(fields.Length < 3)
                         {
-                            Logger.Error(" ----> VersionIndex " + array.Length + " versionInfo "  + item);
+                            Logger.Error(" ----> VersionIndex " + fields.Length + " versionInfo "  + line);
                             continue;
                         }
-                        string relativePath = array[0];
-                        long size = long.Parse(array[2]);
-                        DownloadFileInfo item2 = default(DownloadFileInfo);
+                        string relativePath = fields[0];
+                        long size = long.Parse(fields[2]);
+                        DownloadFileInfo downloadFileInfo = default(DownloadFileInfo);
                         string url = m_Owner.m_DownloadPreUrl;
-                        if(array.Length >= 4)
+                        if(fields.Length >= 4)
                         {
-                            var durl = array[3];
+                            var urlPath = fields[3];
                             // With a fourth field, the URL is built from the unversioned base plus
                             // that field instead of the versioned folder.
-                            url = m_Owner.m_DownloadPreUrlWithoutVersion + durl;
+                            url = m_Owner.m_DownloadPreUrlWithoutVersion + urlPath;
                         }
-                        string text = string.Format(relativePath, url);
-                        string text2 = string.Format(relativePath, m_Owner.m_AssetBundleCachePath);
+                        string fileUrl = string.Format(relativePath, url);
+                        string fullFilePath = string.Format(relativePath, m_Owner.m_AssetBundleCachePath);
                         // Entries that would resolve outside the asset cache folder are dropped
                         // before they can be downloaded or written.
-                        if (!IsPathInside(m_Owner.m_AssetBundleCachePath, text2))
+                        if (!IsPathInside(m_Owner.m_AssetBundleCachePath, fullFilePath))
                         {
-                            Logger.Error(" ----> VersionIndex path outside cache folder, versionInfo " + item);
+                            Logger.Error(" ----> VersionIndex path outside cache folder, versionInfo " + line);
                             continue;
                         }
-                        item2.Url = text;
-                        item2.FileName = relativePath;
-                        item2.FullFilePath = text2;
-                        item2.FileSize = size;
-                        item2.CompareCode = array[1];
-                        string fileName = Path.GetFileName(text2);
+                        downloadFileInfo.Url = fileUrl;
+                        downloadFileInfo.FileName = relativePath;
+                        downloadFileInfo.FullFilePath = fullFilePath;
+                        downloadFileInfo.FileSize = size;
+                        downloadFileInfo.CompareCode = fields[1];
+                        string fileName = Path.GetFileName(fullFilePath);
                         // Keyed by the bare file name, so two lines ending in the same file name
                         // throw on Add.
-                        m_NeedUpdateFileInfos.Add(fileName, item2);
-                        m_AssetbundleDownloader.TryAddNeedUpdateFileInfo(fileName, item2);
-                        m_CriWareDownloader.TryAddNeedUpdateFileInfo(fileName, item2);
+                        m_NeedUpdateFileInfos.Add(fileName, downloadFileInfo);
+                        m_AssetbundleDownloader.TryAddNeedUpdateFileInfo(fileName, downloadFileInfo);
+                        m_CriWareDownloader.TryAddNeedUpdateFileInfo(fileName, downloadFileInfo);
                     }
                     m_UpdateState = UpdateState.TryCollectDownloadFile;
                 }
@@ -2816,15 +2816,15 @@ namespace DRADEDEX
 
                 public List<string> GetErrorFiles()
                 {
-                    var task1 = m_RepairAssetBundleTask?.GetErrorFiles();
-                    var task2 = m_RepairCriwareTask?.GetErrorFiles();
+                    var assetBundleErrorFiles = m_RepairAssetBundleTask?.GetErrorFiles();
+                    var criWareErrorFiles = m_RepairCriwareTask?.GetErrorFiles();
                     var result = new List<string>();
-                    if (task1 != null) {
-                     result.AddRange(task1);
+                    if (assetBundleErrorFiles != null) {
+                     result.AddRange(assetBundleErrorFiles);
                     }
-                    if(task2 != null)
+                    if(criWareErrorFiles != null)
                     {
-                        result.AddRange(task2);
+                        result.AddRange(criWareErrorFiles);
                     }
                     return result;
                 }
@@ -2847,13 +2847,13 @@ namespace DRADEDEX
                 protected bool m_CheckFinish;
                 protected bool m_HasErrorFile;
                 protected List<string> m_ErrorFiles = new List<string>();
-                private FileSystemManager m_FileSystemComponent;
+                private FileSystemManager m_FileSystemManager;
                 protected readonly object m_LockObj = new object();
                 protected CancellationTokenSource cancelTokenSource;
 
                 public void Init( FileSystemManager fileSystemManager, string filePath)
                 {
-                    m_FileSystemComponent = fileSystemManager;
+                    m_FileSystemManager = fileSystemManager;
                     m_filePath = filePath;
                 }
 
@@ -2879,12 +2879,12 @@ namespace DRADEDEX
                     if (((CancellationToken)o).IsCancellationRequested) return;
                     lock (m_LockObj)
                     {
-                        lock (m_FileSystemComponent)
+                        lock (m_FileSystemManager)
                         {
                             string file = Path.Combine(m_filePath, m_fileName);
                             try
                             {
-                                m_fileSystem = m_FileSystemComponent.LoadFileSystem(file, FileSystemAccess.ReadWrite);
+                                m_fileSystem = m_FileSystemManager.LoadFileSystem(file, FileSystemAccess.ReadWrite);
                             }
                             catch (Exception e)
                             {
@@ -2951,9 +2951,9 @@ namespace DRADEDEX
                     {
                         if (m_fileSystem != null)
                         {
-                            lock (m_FileSystemComponent)
+                            lock (m_FileSystemManager)
                             {
-                                m_FileSystemComponent.DestroyFileSystem(m_fileSystem, false);
+                                m_FileSystemManager.DestroyFileSystem(m_fileSystem, false);
                             }
                         }
                     }
@@ -2979,20 +2979,20 @@ namespace DRADEDEX
                     {
                         try
                         {
-                            CancellationToken cancellationTokene = (CancellationToken)o;
+                            CancellationToken cancellationToken = (CancellationToken)o;
                             m_CheckFinish = false;
                             m_HasErrorFile = false;
-                            Framework.FileSystem.FileInfo[] allck = m_fileSystem.GetAllFileInfos();
-                            m_totalFile = allck.Length;
+                            Framework.FileSystem.FileInfo[] fileInfos = m_fileSystem.GetAllFileInfos();
+                            m_totalFile = fileInfos.Length;
                             m_checkedNum = 0;
-                            System.Security.Cryptography.MD5CryptoServiceProvider get_md5 = new System.Security.Cryptography.MD5CryptoServiceProvider();
-                            foreach (var VARIABLE in allck)
+                            System.Security.Cryptography.MD5CryptoServiceProvider md5 = new System.Security.Cryptography.MD5CryptoServiceProvider();
+                            foreach (var fileInfo in fileInfos)
                             {
-                                if (cancellationTokene.IsCancellationRequested)
+                                if (cancellationToken.IsCancellationRequested)
                                     return;
 
                                 m_checkedNum++;
-                                var path = String.Format(VARIABLE.Name, m_filePath);
+                                var path = String.Format(fileInfo.Name, m_filePath);
 
                                 if (!File.Exists(path))
                                 {
@@ -3001,22 +3001,22 @@ namespace DRADEDEX
                                     // not by itself count as damage.
                                     if (!path.EndsWith(".json"))
                                         m_HasErrorFile = true;
-                                    if (!this.m_ErrorFiles.Contains(VARIABLE.Name))
-                                        this.m_ErrorFiles.Add(VARIABLE.Name);
+                                    if (!this.m_ErrorFiles.Contains(fileInfo.Name))
+                                        this.m_ErrorFiles.Add(fileInfo.Name);
                                     continue;
                                 }
 
-                                byte[] br = m_fileSystem.ReadFile(VARIABLE.Name);
-                                string fileMd5 = Encoding.ASCII.GetString(br);
+                                byte[] storedMd5 = m_fileSystem.ReadFile(fileInfo.Name);
+                                string fileMd5 = Encoding.ASCII.GetString(storedMd5);
                                 bool isValid = true;
                                 // The hash is built as uppercase hex without dashes, the same form
                                 // stored in the version index.
                                 using(var stream = File.OpenRead(path))
                                 {
-                                    var checkMd5 = System.BitConverter.ToString(get_md5.ComputeHash(stream)).Replace("-", "");
+                                    var checkMd5 = System.BitConverter.ToString(md5.ComputeHash(stream)).Replace("-", "");
                                     if (checkMd5!=fileMd5)
                                     {
-                                        this.m_ErrorFiles.Add(VARIABLE.Name);
+                                        this.m_ErrorFiles.Add(fileInfo.Name);
                                         m_HasErrorFile = true;
                                         isValid = false;
                                     }
@@ -3068,8 +3068,8 @@ namespace DRADEDEX
 
                 protected override void CheckFile(object o)
                 {
-                    CancellationToken cancellationTokene = (CancellationToken)o;
-                    if (cancellationTokene.IsCancellationRequested) return;
+                    CancellationToken cancellationToken = (CancellationToken)o;
+                    if (cancellationToken.IsCancellationRequested) return;
                     lock (m_LockObj)
                     {
                         try
@@ -3078,27 +3078,27 @@ namespace DRADEDEX
                             m_totalFile = m_fileSystem.GetAllFileInfos().Length;
                             m_CheckFinish = false;
                             m_HasErrorFile = false;
-                            int tempLength = 0;
+                            int maxLength = 0;
                             foreach (var check in m_fileSystem.GetAllFileInfos())
                             {
-                                if (check.Length > tempLength)
+                                if (check.Length > maxLength)
                                 {
-                                    tempLength = check.Length;
+                                    maxLength = check.Length;
                                 }
                             }
                             // One buffer sized to the longest entry is reused for every read. Only
                             // the first check.Length bytes are decoded.
-                            byte[] temp = new byte[tempLength];
+                            byte[] readBuffer = new byte[maxLength];
                             foreach (var check in m_fileSystem.GetAllFileInfos())
                             {
-                                if (cancellationTokene.IsCancellationRequested)
+                                if (cancellationToken.IsCancellationRequested)
                                     return;
                                 m_checkedNum++;
-                                m_fileSystem.ReadFile(check.Name, temp);
-                                string[] filesName = Encoding.UTF8.GetString(temp, 0, check.Length).Split('\n');
-                                foreach (var fileName in filesName)
+                                m_fileSystem.ReadFile(check.Name, readBuffer);
+                                string[] fileNames = Encoding.UTF8.GetString(readBuffer, 0, check.Length).Split('\n');
+                                foreach (var fileName in fileNames)
                                 {
-                                    if (cancellationTokene.IsCancellationRequested)
+                                    if (cancellationToken.IsCancellationRequested)
                                         return;
                                     if(string.IsNullOrEmpty(fileName))
                                     {
@@ -3259,13 +3259,13 @@ namespace DRADEDEX
                 }
             }
 
-            private void OnError(UpCodeState errotType)
+            private void OnError(UpCodeState errorType)
             {
-                if (errotType == UpCodeState.UnzipError)
+                if (errorType == UpCodeState.UnzipError)
                 {
                     ErrorType = ErrorCode.UnZipError;
                 }
-                else if (errotType == UpCodeState.DownError)
+                else if (errorType == UpCodeState.DownError)
                 {
                     ErrorType = ErrorCode.DownloadError;
                 }
@@ -3974,13 +3974,13 @@ namespace DRADEDEX
             {
             }
 
-            private void OnError(UpCodeState errotType)
+            private void OnError(UpCodeState errorType)
             {
-                if (errotType == UpCodeState.UnzipError)
+                if (errorType == UpCodeState.UnzipError)
                 {
                     ErrorType = ErrorCode.UnZipError;
                 }
-                else if (errotType == UpCodeState.DownError)
+                else if (errorType == UpCodeState.DownError)
                 {
                     ErrorType = ErrorCode.DownloadError;
                 }
@@ -4384,8 +4384,8 @@ namespace DRADEDEX
             {
                 // The client archive name is fixed. The URL is the base path with "/" and the
                 // archive name appended, and the archive is saved beside the client path.
-                var md5 = m_fileName = "DRADEDEX_Exilium_Origin";
-                m_fileName = md5 + ".zip";
+                var archiveName = m_fileName = "DRADEDEX_Exilium_Origin";
+                m_fileName = archiveName + ".zip";
 
                 m_DownUrl = hotUpdatePath + "/" + m_fileName;
                 var path = clientPath.TrimEnd('\\');
@@ -4614,12 +4614,12 @@ namespace DRADEDEX
             }
             private void StartUnZip(object o)
             {
-                CancellationToken cancellationTokene = (CancellationToken)o;
-                CheckUnZipTempFiles(cancellationTokene);
-                UnZip(cancellationTokene);
+                CancellationToken cancellationToken = (CancellationToken)o;
+                CheckUnZipTempFiles(cancellationToken);
+                UnZip(cancellationToken);
             }
 
-            private void CheckUnZipTempFiles(CancellationToken o)
+            private void CheckUnZipTempFiles(CancellationToken cancellationToken)
             {
                 string dirPath = unZipParam.targetPath;
                 if (!string.IsNullOrEmpty(unZipParam.filePath))
@@ -4632,7 +4632,7 @@ namespace DRADEDEX
                     string[] files = Directory.GetFileSystemEntries(dirPath, "*", SearchOption.AllDirectories);
                     foreach (string filePath in files)
                     {
-                        if (o.IsCancellationRequested) break;
+                        if (cancellationToken.IsCancellationRequested) break;
                         if (filePath.EndsWith(".tmp") || filePath.EndsWith(".PendingOverwrite"))
                         {
                             if (File.Exists(filePath))
@@ -4644,9 +4644,9 @@ namespace DRADEDEX
                 }
             }
 
-            private void UnZip(CancellationToken o)
+            private void UnZip(CancellationToken cancellationToken)
             {
-                if (o.IsCancellationRequested) return;
+                if (cancellationToken.IsCancellationRequested) return;
                 try
                 {
 
@@ -4769,8 +4769,8 @@ namespace DRADEDEX
 
             public virtual void Init(string localCachePath, string hotUpdatePath)
             {
-                string m_ResourceVersion = ClientConfig.ResVersion.Code.ToString();
-                string preUrl = hotUpdatePath + strCodeBasePath + m_ResourceVersion;
+                string codeVersion = ClientConfig.ResVersion.Code.ToString();
+                string preUrl = hotUpdatePath + strCodeBasePath + codeVersion;
                 m_DownUrl = preUrl + "/" + m_fileName;
                 var version = String.Format("{0}.{1}.{2}", GameProcess.ClientConfig.ClientVersion.Major, GameProcess.ClientConfig.ClientVersion.Minor, GameProcess.ClientConfig.ClientVersion.Client);
                 var codesPath = Path.Combine(localCachePath, strCodeBasePath, version);
@@ -4793,10 +4793,10 @@ namespace DRADEDEX
             //RequestContentSize
             public bool RequestContentSize()
             {
-                ulong conentSize;
-                if (NetworkUtils.GetDownloadContentSize(m_DownUrl, out conentSize))
+                ulong contentSize;
+                if (NetworkUtils.GetDownloadContentSize(m_DownUrl, out contentSize))
                 {
-                    m_TotalSize = conentSize;
+                    m_TotalSize = contentSize;
                     m_HasGetSize = true;
                     return true;
                 }
@@ -5173,13 +5173,13 @@ namespace DRADEDEX
             public static GFVersion ClientVersion { get; private set; }
             public static void SetVersion(string version)
             {
-                GFVersion r;
-                if (!GFVersion.TryParse(version, out r))
+                GFVersion parsed;
+                if (!GFVersion.TryParse(version, out parsed))
                 {
                     Logger.Error("设置版本错误：" + version);
                     return;
                 }
-                ClientVersion = r;
+                ClientVersion = parsed;
             }
 
             // 资源版本
