@@ -17,7 +17,7 @@ public class DiskSpaceUtils
 
             return long.MaxValue;
         }
-        catch (Exception e)
+        catch (Exception)
         {
         }
 

@@ -1,8 +1,6 @@
 using System;
-using System.IO;
 using System.Net;
 using System.Net.NetworkInformation;
-using System.Security.Authentication;
 using System.Threading.Tasks;
 
 public class NetworkUtils
@@ -222,7 +220,7 @@ public class NetworkUtils
 			ulong outSize;
 			if (UInt64.TryParse(httpWebResponse.Headers[HttpRequestHeader.ContentLength], out outSize))
 			{
-				size = (ulong) outSize;
+				size = outSize;
 			}
 		}
 		catch (Exception e)

@@ -1,11 +1,5 @@
-using System.Threading;
-using System.IO;
 using System.Collections.Generic;
 using System.Net;
-using System.Net.Security;
-using System.Security.Cryptography.X509Certificates;
-using Serilog;
-using System.Reflection.Emit;
 using System.Threading.Tasks;
 
 namespace DRADEDEX

@@ -1168,8 +1168,7 @@ namespace DRADEDEX
                         {
                             // The hash is written as uppercase hex without dashes, the same form
                             // the repair pass compares.
-                            string retval = System.BitConverter.ToString(m_MD5.ComputeHash(stream));
-                            this.Result = retval.Replace("-", "");
+                            this.Result = System.BitConverter.ToString(m_MD5.ComputeHash(stream)).Replace("-", "");
                             m_CompareCodeCalculator.RemoveFromCalculateList(this, m_DownloadFileInfo);
 
                         }
@@ -1210,10 +1209,8 @@ namespace DRADEDEX
                             MD5Calculator task = (MD5Calculator)recyclable;
 
                             m_WaitCalculateFileInfos.Remove(downloadFileInfo.FileInfo.FileName);
-                            DownloadingInfo downloadFileInfoLocal = downloadFileInfo;
-
-                            downloadFileInfoLocal.CompareCode = task.Result;
-                            m_CalculateFinished.Add(downloadFileInfoLocal);
+                            downloadFileInfo.CompareCode = task.Result;
+                            m_CalculateFinished.Add(downloadFileInfo);
 
                             m_CalculatorPool.Release(task);
                         }
@@ -1530,9 +1527,7 @@ namespace DRADEDEX
 
                 void UpdateDownloadInfo(long totalNeedDownloadSize)
                 {
-                    LoaderStateInfo downloadState = m_LoaderState[(int)GameResourceUpdaterType.Download];
-                    downloadState.Current = downloadState.Total - totalNeedDownloadSize;
-                    m_LoaderState[(int)GameResourceUpdaterType.Download] = downloadState;
+                    m_LoaderState[(int)GameResourceUpdaterType.Download].Current = m_LoaderState[(int)GameResourceUpdaterType.Download].Total - totalNeedDownloadSize;
                 }
 
                 public void Update()
@@ -1663,9 +1658,8 @@ namespace DRADEDEX
                     DownloadingInfo downloadingInfo;
                     if (m_DownloadingFiles.TryGetValue(args.SerialId, out downloadingInfo))
                     {
-                        DownloadingInfo tempDownloadingInfo = downloadingInfo;
-                        tempDownloadingInfo.DownloadingSize = args.CurrentLength;
-                        m_DownloadingFiles[args.SerialId] = tempDownloadingInfo;
+                        downloadingInfo.DownloadingSize = args.CurrentLength;
+                        m_DownloadingFiles[args.SerialId] = downloadingInfo;
                     }
                 }
 
@@ -1732,8 +1726,7 @@ namespace DRADEDEX
                         }
                         foreach (var retryingDownloadFileInfo in m_WaitingUIInteractionFileInfos)
                         {
-                            DownloadFailedInfo tempRetryingDownloadFileInfo = retryingDownloadFileInfo;
-                            waitingDownloadSize += tempRetryingDownloadFileInfo.FileInfo.FileSize;
+                            waitingDownloadSize += retryingDownloadFileInfo.FileInfo.FileSize;
                         }
                         foreach (var leftDownloadFileInfo in m_LeftDownloadFileInfos)
                         {
@@ -1758,12 +1751,11 @@ namespace DRADEDEX
 
                     foreach (var downloadingInfo in m_CompareCodeCalculateCache)
                     {
-                        DownloadingInfo tempDownloadingInfo = downloadingInfo;
                         // The hash computed from the downloaded bytes is stored as the file's
                         // version entry. The following TryUpdateFile then validates it against the
                         // expected code, or queues the file again.
-                        m_VersionIndex.WriteFile(tempDownloadingInfo.FileInfo.FileName, Encoding.ASCII.GetBytes(tempDownloadingInfo.CompareCode));
-                        TryUpdateFile(tempDownloadingInfo.FileInfo);
+                        m_VersionIndex.WriteFile(downloadingInfo.FileInfo.FileName, Encoding.ASCII.GetBytes(downloadingInfo.CompareCode));
+                        TryUpdateFile(downloadingInfo.FileInfo);
                     }
                 }
 
@@ -1794,10 +1786,8 @@ namespace DRADEDEX
 
                     for (int i = 0; i < m_LoaderState.Length; i++)
                     {
-                        LoaderStateInfo tempState = m_LoaderState[1];
-                        tempState.Total = 0L;
-                        tempState.Current = 0L;
-                        m_LoaderState[i] = tempState;
+                        m_LoaderState[i].Total = 0L;
+                        m_LoaderState[i].Current = 0L;
                     }
 
                     m_NeedUpdateFileInfos.Clear();
@@ -2907,7 +2897,7 @@ namespace DRADEDEX
 
                 public long GetCurrent()
                 {
-                    return (long)m_checkedNum;
+                    return m_checkedNum;
                 }
 
                 public float GetPercent()
@@ -2916,7 +2906,7 @@ namespace DRADEDEX
                     if (m_CheckFinish) return 1;
                     if (m_totalFile != 0)
                     {
-                        return ((float)m_checkedNum) * 1f / m_totalFile;
+                        return (float)m_checkedNum / m_totalFile;
                     }
                     else
                     {
@@ -2928,7 +2918,7 @@ namespace DRADEDEX
                 {
                     // Done only when every listed file was counted and the scan set its finish
                     // flag. A failed load sets the flag with 0 of 0 counted.
-                    return ((long)m_checkedNum == m_totalFile) && m_CheckFinish;
+                    return (m_checkedNum == m_totalFile) && m_CheckFinish;
 
                 }
 
@@ -4649,8 +4639,6 @@ namespace DRADEDEX
                 if (cancellationToken.IsCancellationRequested) return;
                 try
                 {
-
-                    bool b = false;
                     if (unZipParam.bytes != null)
                     {
                         using (MemoryStream memoryStream = new MemoryStream(unZipParam.bytes))
@@ -4672,9 +4660,8 @@ namespace DRADEDEX
                             zipFile.ExtractAll(unZipParam.targetPath, ExtractExistingFileAction.OverwriteSilently);
                         }
                     }
-                    // b is never set, so reaching this line means success. Errors arrive only as
-                    // exceptions.
-                    unZipState = b ? UnZipState.Error : UnZipState.Success;
+                    // Errors arrive only as exceptions, so reaching this line means success.
+                    unZipState = UnZipState.Success;
                 }
                 catch (Exception e)
                 {
